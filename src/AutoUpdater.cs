@@ -167,7 +167,7 @@ namespace Torritix.Client.Framework.AutoUpdate
         /// Handlers run on the thread pool, so two notifications can reach the product in either
         /// order.
         /// </summary>
-        internal void NotifyPluginOfStatus(AutoUpdateStatus autoUpdateStatus)
+        internal void NotifyPluginOfStatus(Interfaces.AutoUpdateStatus autoUpdateStatus)
         {
             IAutoUpdateStatusArgs eventArgs = new AutoUpdateStatus(autoUpdateStatus);
             _ = Task.Run(() =>
@@ -553,7 +553,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 return;
             }
             
-            NotifyPluginOfStatus(AutoUpdateStatus.WaitingForRegistration);
+            NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.WaitingForRegistration);
 
             _waitForRegistrationCancellationTokenSource = new CancellationTokenSource();
             
@@ -677,7 +677,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                                }
                                else if (installStatus == InstallStatus.InstallSuccessNoRebootRequired)
                                {
-                                   NotifyPluginOfStatus(AutoUpdateStatus.UpgradeCompleted);
+                                   NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.UpgradeCompleted);
                                }
 
                                QueueTrigger(StateMachineDefinitions.Triggers.NoExistingQ);
@@ -764,7 +764,7 @@ namespace Torritix.Client.Framework.AutoUpdate
         private void WaitForPollEntry()
         {
             Log.Trace("Waiting to reach out to CDN");
-            NotifyPluginOfStatus(AutoUpdateStatus.WaitingForPoll);
+            NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.WaitingForPoll);
             if (IsAutoUpdateEnabled)
             {
                 if(!EnableTriggeredStates)
@@ -802,7 +802,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
         private void GetManifestsEntry()
         {
-            NotifyPluginOfStatus(AutoUpdateStatus.GettingManifest);
+            NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.GettingManifest);
 
             if (NetworkInterface.GetIsNetworkAvailable())
             {
@@ -855,7 +855,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 // count towards AnyManifestsToAnalyze if its result carries one.
                 regStatus.Manifest = e.RawManifest;
 
-                if (_registrationExecutionStatus.Values.ToList().TrueForAll(status => status.ManifestDownloadStatus != ManifestDownloadStatus.None &&
+                if (_registrationExecutionStatus.Values.ToList().TrueForAll(status => status.ManifestDownloadStatus != ManifestDownloadStatus.NoAttempt &&
                     status.ManifestDownloadStatus != ManifestDownloadStatus.Waiting))
                 {
                     // If every registration ends without a manifest, the cycle goes back to
@@ -905,7 +905,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
             if (ShouldDownload())
             {
-                NotifyPluginOfStatus(AutoUpdateStatus.WaitingToDownload);
+                NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.WaitingToDownload);
                 // In triggered mode the download waits for the plugin's Download trigger. Cancel
                 // then returns to WaitForPoll.
                 if (!EnableTriggeredStates)
@@ -950,7 +950,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 {
                     if (_registrationExecutionStatus.Values.Any())
                     {
-                        NotifyPluginOfStatus(AutoUpdateStatus.Downloading);
+                        NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.Downloading);
                         _registrationExecutionStatus.Values.ToList().ForEach(status =>
                         {
                             status.FileDownloadStatus = FileDownloadStatus.Waiting;
@@ -987,7 +987,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 }
 
                 List<IRegistrationStatus> regStatuses = _registrationExecutionStatus.Values.ToList();
-                if (regStatuses.TrueForAll(status => status.FileDownloadStatus != FileDownloadStatus.None &&
+                if (regStatuses.TrueForAll(status => status.FileDownloadStatus != FileDownloadStatus.NoAttempt &&
                     status.FileDownloadStatus != FileDownloadStatus.Waiting))
                 {
                     // A single successful download is enough to go on to validation. DownloadError
@@ -1054,7 +1054,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             }
             else
             {
-                NotifyPluginOfStatus(AutoUpdateStatus.DownloadComplete);
+                NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.DownloadComplete);
 
                 if (EnableTriggeredStates)
                 {
@@ -1247,7 +1247,7 @@ namespace Torritix.Client.Framework.AutoUpdate
         private void AutoUpdateDisabledEntry()
         {
             Log.Info("Auto Update is disabled.");
-            NotifyPluginOfStatus(AutoUpdateStatus.Disabled);
+            NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.Disabled);
             DefaultAppSettingsHelper.AllowUpdateSettings(true);
         }
 
@@ -1262,7 +1262,7 @@ namespace Torritix.Client.Framework.AutoUpdate
         /// </summary>
         private void OnInstallingEntry()
         {
-            NotifyPluginOfStatus(AutoUpdateStatus.Upgrading);
+            NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.Upgrading);
 
             //Start watching install status.
             UpdateManager.InstallStatusHelper.MonitorInstallStatusChanges();
@@ -1287,7 +1287,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
             if (installStatusEventArgs.InstallStatus == InstallStatus.InstallSuccessNoRebootRequired)
             {
-                NotifyPluginOfStatus(AutoUpdateStatus.UpgradeCompleted);
+                NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.UpgradeCompleted);
             }
 
             if (installStatusEventArgs.InstallStatus == InstallStatus.InstallFailed)

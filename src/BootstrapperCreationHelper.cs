@@ -10,38 +10,6 @@ using Torritix.Client.Framework.AutoUpdate.Properties;
 
 namespace Torritix.Client.Framework.AutoUpdate
 {
-    /// <summary>
-    /// Paths are filled in only by ResolveUpdateManagerService. InstallService and VerifySignatures
-    /// depend on it having run first.
-    /// </summary>
-    internal interface IBootstrapperCreationHelper
-    {
-        string BootstrapperExePath { get; set; }
-        string CommonLibDllPath { get; set; }
-        string InterfacesDllPath { get; set; }
-        string DownloaderInterfacesDllPath { get; set; }
-        string DcfInterfacesPath { get; set; }
-        string DcfResourcesPath { get; set; }
-        string DcfUxLibPath { get; set; }
-        string DcfCommonPath { get; set; }
-        string DcfAgentPath { get; set; }
-        string DcfSecurityPath { get; set; }
-        string DcfSecurityInterfacesPath { get; set; }
-        string SystemCollectionsImmutablePath { get; set; }
-        string BouncyCastleCryptoPath { get; set; }
-        string SystemBuffersPath { get; set; }
-        string SystemMemoryPath { get; set; }
-        string SystemNumericsVectorsPath { get; set; }
-        string SystemResourcesExtensionsPath { get; set; }
-        string SystemRuntimeCompilerServicesUnsafePath { get; set; }
-        string UpdateManagerPluginPath { get; set; }
-        void InstallService();
-        void ExtractAssemblyToFile(string path, byte[] rawBytes);
-        void VerifySignatures(string searchPattern = "*");
-        void ResolveUpdateManagerService(); 
-        void DeleteUpdateManagerDependencyFiles();
-    }
-
     internal class BootstrapperCreationHelper : IBootstrapperCreationHelper
     {
         private readonly IBootstrapperInstallationService _BootstrapperInstallationService;

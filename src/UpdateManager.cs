@@ -15,17 +15,6 @@ using Torritix.Client.Framework.Security.Interfaces;
 
 namespace Torritix.Client.Framework.AutoUpdate
 {
-    internal interface IUpdateManager
-    {
-        /// <summary>
-        /// Install Items.
-        /// </summary>
-        void InstallItems(IRegistrationStatus registrationStatus,bool queueAlreadyExists = false);
-
-        bool IsQueueInRegistry(string productName);
-        bool UninstallService(string serviceName);
-    }
-
     internal class UpdateManager : IUpdateManager
     {
         /// <summary>
