@@ -42,9 +42,10 @@ namespace Torritix.Client.Framework.AutoUpdate
         }
 
         // This constructor is used for unit tests
-        internal UpdateManager(string productName, IBootstrapperCreationHelper bootstrapperCreationHelper)
+        internal UpdateManager(string productName, IBootstrapperCreationHelper bootstrapperCreationHelper, IProductExperienceSettings productExperienceSettings)
         {
             ProductName = productName ?? throw new ArgumentNullException(nameof(productName));
+            _ProductExperienceSettings = productExperienceSettings;
             BootstrapperCreationHelper = bootstrapperCreationHelper;
             _Architecture = HelperMethods.GetOsArchitecture();
             InstallStatusHelper = new InstallStatusHelper(productName, _Architecture);
