@@ -84,7 +84,7 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
             Updater.StopAutoUpdater();
             Updater.Dispose();
             Server.Dispose();
-            new InstallStatusHelper(ProductName, HelperMethods.GetOsArchitecture()).RemoveInstallStatusRegKey();
+            TestRegistry.RemoveProduct(ProductName);
             Helpers.TryCleanUpDirectory(Settings.Settings.InstallerDownloadsDirectory);
             Helpers.TryCleanUpDirectory(Settings.Settings.DependencyExtractionDirectory);
         }
