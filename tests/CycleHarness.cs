@@ -61,9 +61,7 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
 
         public void WaitUntil(Func<bool> condition, string what)
         {
-            for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition(), $"Timed out waiting for {what}. States: {string.Join(", ", States)}; statuses: {string.Join(", ", Statuses)}; errors: {string.Join(", ", Errors)}");
+            TestWait.Until(condition, () => $"{what}. States: {string.Join(", ", States)}; statuses: {string.Join(", ", Statuses)}; errors: {string.Join(", ", Errors)}");
         }
 
         public void WaitForState(StateMachineDefinitions.AutoUpdateState state, int times = 1)
