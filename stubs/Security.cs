@@ -93,7 +93,7 @@ namespace Torritix.Client.Framework.Security.Validation
 
         public bool IsSatisfiedBy(X509Certificate2 leaf)
         {
-            byte[] tbs = DerContent(leaf.RawData, 0);
+            byte[] tbs = DerContent(DerContent(leaf.RawData, 0), 0);
             int pos = 0;
             // tbsCertificate: [0] version (optional), serial, signature, issuer, validity, subject, spki
             if (tbs[0] == 0xA0)
