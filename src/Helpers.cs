@@ -53,8 +53,8 @@ namespace Torritix.Client.Framework.AutoUpdate
             }
         }
         /// <summary>
-        /// Returns normally when the setting is valid and throws otherwise; relative paths skip the
-        /// AgentDataDirectory prefix check.
+        /// Returns normally when the setting is valid and throws otherwise; relative paths are
+        /// checked as resolved against AgentDataDirectory.
         /// </summary>
         public static void IsValidSetting(this string newSetting, string agentDataDirectory)
         {
@@ -101,14 +101,11 @@ namespace Torritix.Client.Framework.AutoUpdate
                 throw new ArgumentException(message, nameof(newSetting));
             }
 
-            if (!Path.IsPathRooted(newSetting))
-            {
-                return;
-            }
-
-            // This is a plain case-sensitive string prefix test, so "C:\Agent" also accepts
-            // "C:\AgentOther".
-            if (!newSetting.StartsWith(agentDataDirectory))
+            // A relative path is resolved against AgentDataDirectory. The full path must be that
+            // folder or lie beneath it, so neither "C:\AgentOther" nor "..\Other" passes.
+            string agentFolder = Path.GetFullPath(agentDataDirectory).TrimEnd(Path.DirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(Path.Combine(agentDataDirectory, newSetting)).TrimEnd(Path.DirectorySeparatorChar);
+            if (fullPath != agentFolder && !fullPath.StartsWith(agentFolder + Path.DirectorySeparatorChar))
             {
                 string message = "Cannot set new path because it does not start with AgentDataDirectory.";
                 Log.Trace(message);

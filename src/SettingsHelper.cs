@@ -89,7 +89,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             // We have recieved two setting change notifications even before 
             // we could apply first setting change, so better to return on receiving subsequent change requests
             // as both teh requests are for same set of changes and we have already received these changes.
-            if (_UpdateSettingsTask != null && _UpdateSettingsTask.Status != TaskStatus.RanToCompletion)
+            if (_UpdateSettingsTask != null && !_UpdateSettingsTask.IsCompleted)
             {
                 // The request is dropped rather than queued, so changes arriving during a pending
                 // apply rely on the shared SettingsCopy already holding them.
@@ -197,6 +197,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     // Unsubscribe for property changes
                     // Use SubscribeForSettingsCopyPropertyChanges() to Unsubscribe
                     SubscribeForSettingsCopyPropertyChanges(false);
+                    _ApplySettingMre.Dispose();
                 }
             }
             // Setting the flag even when not disposing makes later Dispose calls do nothing more.

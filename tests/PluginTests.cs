@@ -135,6 +135,31 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
             Assert.Throws(exception, () => _Harness.Plugin.Settings.InstallerDownloadsDirectory = folder);
         }
 
+        [Theory]
+        [InlineData("/AgentOther")]
+        [InlineData("..")]
+        public void FolderOutsideTheAgentFolder_IsRefused(string folder)
+        {
+            Assert.Throws<ArgumentException>(() => folder.IsValidSetting("/Agent"));
+        }
+
+        [Fact]
+        public void SettingsApply_AfterAFailedOne_StillApplies()
+        {
+            using (var helper = new SettingsHelper(new TestAgent(_Harness.ProductName)))
+            {
+                // Accepted as a name, but too long once under the agent folder: this apply fails.
+                var incoming = new DefaultProductExperienceSettings(new TestAgent(_Harness.ProductName)) { InstallerDownloadsDirectory = new string('d', 200) };
+                helper.AllowUpdateSettings(true);
+                helper.UpdateDefaultSettings(incoming);
+
+                incoming.InstallerDownloadsDirectory = "SettingsTestOther";
+                helper.UpdateDefaultSettings(incoming);
+
+                Assert.Equal("/SettingsTestOther", helper.Settings.InstallerDownloadsDirectory);
+            }
+        }
+
         [Fact]
         public void OverlongFolder_IsRefused()
         {
