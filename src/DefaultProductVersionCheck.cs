@@ -74,6 +74,8 @@ namespace Torritix.Client.Framework.AutoUpdate
         /// </summary>
         internal Version GetMsiLatestInstalledVersion(string upgradeCode)
         {
+            // Products found for an earlier upgrade code are dropped first.
+            _InstalledVersions.Clear();
             DetermineInstalledProductsWithGivenUpgradeCode(upgradeCode);
             return GetLatestVersionFromSortedDictionary();
         }
@@ -147,12 +149,12 @@ namespace Torritix.Client.Framework.AutoUpdate
                     productName.Append("Unknown");
                 }
 
-                // ProductName is shared across iterations through one StringBuilder, so stored
-                // entries all refer to the latest name written.
+                // Each entry keeps its own copy of the name, since the buffer is reused for the
+                // next product.
                 ProductInfo info =
                     new ProductInfo
                     {
-                        ProductName = productName,
+                        ProductName = new StringBuilder(productName.ToString()),
                         UpgradeCode = upgradeCode,
                         ProductCode = installedProductCode,
                         ProductVersion = installedVersion

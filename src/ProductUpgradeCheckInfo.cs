@@ -117,9 +117,8 @@ namespace Torritix.Client.Framework.AutoUpdate
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            // The hash uses the culture-blind, case-sensitive string hash while Equals ignores
-            // case, so two equal objects that differ only in case can hash differently.
-            return ((ProductName != null ? ProductName.GetHashCode() : 0) * 397) ^ (UpgradeCode != null ? UpgradeCode.GetHashCode() : 0);
+            // The hash ignores case as Equals does, so equal objects always hash alike.
+            return ((ProductName != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(ProductName) : 0) * 397) ^ (UpgradeCode != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(UpgradeCode) : 0);
         }
 
         #endregion Object overrides

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Torritix.Client.Framework.AutoUpdate.Interfaces;
@@ -13,20 +14,23 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
         private static readonly int ThisArchitecture = 1 - OtherArchitecture;
 
         /// <summary>
-        /// msi.dll as the default version check sees it: one installed product of the given version.
+        /// msi.dll as the default version check sees it: one installed product of the given version,
+        /// under the given upgrade code or under any.
         /// </summary>
         private class InstalledProduct : NativeMethods
         {
             private readonly string _Version;
+            private readonly string _UpgradeCode;
 
-            public InstalledProduct(string version)
+            public InstalledProduct(string version, string upgradeCode = null)
             {
                 _Version = version;
+                _UpgradeCode = upgradeCode;
             }
 
             public override int MsiEnumRelatedProducts(string lpUpgradeCode, int dwReserved, int iProductIndex, StringBuilder lpProductBuf)
             {
-                if (iProductIndex > 0)
+                if (iProductIndex > 0 || (_UpgradeCode != null && _UpgradeCode != lpUpgradeCode))
                     return 259;
                 lpProductBuf.Clear().Append("{AAAAAAAA-BBBB-CCCC-DDDD-EEEEEEEEEEEE}");
                 return 0;
@@ -69,6 +73,33 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
 
             Assert.Null(manifest.Products[0].Releases);
             Assert.False(manifest.HasAnyInstallables());
+        }
+
+        [Fact]
+        public void DefaultVersionCheck_ForAnotherUpgradeCode_ForgetsTheFirstProduct()
+        {
+            var processor = new ManifestProcessor(new DefaultProductVersionCheck(new InstalledProduct("1.2.0.0", "{11111111-2222-3333-4444-555555555555}")).DefaultProductVersionCheckCallback);
+            Manifest installed = Parse(Json(Release("1.3.0.0", "1.0.0.0", Installable("a.exe", ThisArchitecture))));
+            Manifest notInstalled = Parse(Json(Release("1.3.0.0", "1.0.0.0", Installable("a.exe", ThisArchitecture))).Replace("11111111", "99999999"));
+
+            processor.ProcessManifest(Registration(), installed);
+            processor.ProcessManifest(Registration(), notInstalled);
+
+            Assert.Equal(new[] { "1.3.0.0" }, Versions(installed));
+            Assert.Null(Versions(notInstalled));
+        }
+
+        [Fact]
+        public void ProductInfos_DifferingOnlyInCase_AreOneKey()
+        {
+            string json = Json(Release("1.0.0.0", "1.0.0.0"));
+            var infos = new HashSet<IProductUpgradeCheckInfo>
+            {
+                new ProductUpgradeCheckInfo(Parse(json).Products[0], Architecture.x64),
+                new ProductUpgradeCheckInfo(Parse(json.Replace("\"Product\"", "\"PRODUCT\"")).Products[0], Architecture.x64)
+            };
+
+            Assert.Single(infos);
         }
 
         [Theory]
