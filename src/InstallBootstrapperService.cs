@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Configuration.Install;
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceProcess;
+using Torritix.Client.Framework.AutoUpdate.Common;
 
 namespace Torritix.Client.Framework.AutoUpdate
 {
@@ -18,9 +19,9 @@ namespace Torritix.Client.Framework.AutoUpdate
         [ExcludeFromCodeCoverage]
         public void InstallAssembly(string path, string productName)
         {
-            // The service name is derived from the product name, so two products never share one
-            // service entry.
-            ServiceName = productName + "UpdateManagerService";
+            // The service name is derived from the whitespace-free product name, as the readers
+            // of the service expect, so two products never share one service entry.
+            ServiceName = ExtensionUtils.RemoveWhiteSpace(productName) + "UpdateManagerService";
             var processInstaller = new ServiceProcessInstaller()
             {
                 Account = ServiceAccount.LocalSystem,

@@ -149,17 +149,17 @@ namespace Torritix.Client.Framework.AutoUpdate
         {
             #region Properties
 
-            /// <summary>
-            /// These have no DataMember, so the values are never read from the manifest and always
-            /// stay the initialized ones.
-            /// </summary>
+            [DataMember(Name = "rebootDialogEnabled")]
             public bool RebootDialogEnabled { get; set; } = true;
+            [DataMember(Name = "snoozeNagFrequency")]
             public int SnoozeNagFrequency { get; set; } = 720;
             /// <summary>
             /// -1 for MaxSnoozes is passed on unchanged; what it means is decided by whoever reads
             /// it.
             /// </summary>
+            [DataMember(Name = "maxSnoozes")]
             public int MaxSnoozes { get; set; } = -1;
+            [DataMember(Name = "forceRebootTime")]
             public int ForceRebootTime { get; set; } = 2;
 
             #endregion Properties

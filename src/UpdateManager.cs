@@ -261,12 +261,12 @@ namespace Torritix.Client.Framework.AutoUpdate
                                                                                 inputKeyingMaterial, 
                                                                                 DataProtectionScope.LocalMachine);
 
-                    // The value names here use ProductName as given, while readers and cleanup use
-                    // the whitespace-free name. The two only match when the product name contains
-                    // no whitespace.
-                    rk.SetValue(ProductName + "Seed", hashSeed, RegistryValueKind.Binary);
-                    rk.SetValue(ProductName, encryptedInstallCandidates, RegistryValueKind.Binary);
-                    rk.SetValue(ProductName + "LoggingRootDirectory",
+                    // The value names use the whitespace-free product name, as readers and cleanup
+                    // do.
+                    string productName = ExtensionUtils.RemoveWhiteSpace(ProductName);
+                    rk.SetValue(productName + "Seed", hashSeed, RegistryValueKind.Binary);
+                    rk.SetValue(productName, encryptedInstallCandidates, RegistryValueKind.Binary);
+                    rk.SetValue(productName + "LoggingRootDirectory",
                                 _ProductExperienceSettings.UpdateManagerLoggingRootDirectory, RegistryValueKind.String);
                 }
                 catch (Exception ex)
@@ -442,12 +442,11 @@ namespace Torritix.Client.Framework.AutoUpdate
                         Log.Info($@"Attempting to stop the service - {serviceName}.");
                         serviceController.Stop();
                         // Waits at most 30 seconds. WaitForStatus throws
-                        // System.ServiceProcess.TimeoutException, not InvalidOperationException,
-                        // so only the general handler below catches a timeout.
+                        // System.ServiceProcess.TimeoutException, which is caught below.
                         serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         Log.Info($@"Service status from SCM: {ServiceControllerStatus.Stopped}.");
                     }
-                    catch (InvalidOperationException)
+                    catch (Exception ex) when (ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
                     {
                         // ignore and proceed with uninstall after timeout, this is because if the service is in a status for a long time,
                         // we do not want the KickoffBootstrapper thread to be in a blocked mode.

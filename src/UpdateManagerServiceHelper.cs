@@ -41,7 +41,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
                     // CreateSubKey opens an existing Parameters key instead of failing, so this
                     // step can run again.
-                    serviceKey.CreateSubKey("Parameters");
+                    serviceKey.CreateSubKey("Parameters")?.Dispose();
 
                     // Each call appends the service name again. For example, "C:\svc.exe" becomes
                     // "C:\svc.exe Foo". If there is no ImagePath value, the result is " Foo".

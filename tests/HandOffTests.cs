@@ -16,6 +16,7 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
     public class HandOffTests : IDisposable
     {
         private const string ProductName = "HandOffTestProduct";
+        private const string SpacedProductName = "HandOff TestProduct";
         private readonly SettingsHelper _Settings = new SettingsHelper(new TestAgent(ProductName));
         private readonly InstallStatusHelper _InstallStatus = new InstallStatusHelper(ProductName, HelperMethods.GetOsArchitecture());
 
@@ -61,6 +62,7 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
         public void Dispose()
         {
             TestRegistry.RemoveProduct(ProductName);
+            TestRegistry.RemoveProduct(SpacedProductName);
             Helpers.TryCleanUpDirectory(_Settings.Settings.DependencyExtractionDirectory);
         }
 
@@ -128,6 +130,18 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
         }
 
         [Fact]
+        public void ProductNameWithWhitespace_QueueIsStoredUnderTheNameItIsReadBy()
+        {
+            var manager = new UpdateManager(SpacedProductName, new HandOffHelper(null, null), _Settings.Settings);
+
+            manager.InstallItems(Status(Installable("x64/first.exe", 1)));
+            manager.InstallItems(Status(Installable("x64/second.exe", 1)));
+
+            Assert.True(manager.IsQueueInRegistry(SpacedProductName));
+            Assert.Equal(new[] { "first.exe", "second.exe" }, StoredQueue().Select(item => Path.GetFileName(item.FilePath)));
+        }
+
+        [Fact]
         public void UnreadableStoredQueue_IsReplaced()
         {
             using (var key = RegistryHelper.GetRegBaseKey(HelperMethods.GetOsArchitecture()).CreateSubKey(TestRegistry.QueueKey))
@@ -158,11 +172,12 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
         public void RebootSettings_RegistrationOverridesManifest_InSeconds()
         {
             var manager = SucceedingManager();
-            manager.InstallItems(Status(Installable("x64/first.exe", 1), null, "\"rebootSettings\":{},"));
-            manager.InstallItems(Status(Installable("x64/second.exe", 1), new RegistrationRebootSettings { RebootDialogEnabled = false, SnoozeNagFrequency = 10, MaxSnoozes = 3, ForceRebootTime = 5 }, "\"rebootSettings\":{},"));
+            string manifestSettings = "\"rebootSettings\":{\"rebootDialogEnabled\":true,\"snoozeNagFrequency\":5,\"maxSnoozes\":2,\"forceRebootTime\":1},";
+            manager.InstallItems(Status(Installable("x64/first.exe", 1), null, manifestSettings));
+            manager.InstallItems(Status(Installable("x64/second.exe", 1), new RegistrationRebootSettings { RebootDialogEnabled = false, SnoozeNagFrequency = 10, MaxSnoozes = 3, ForceRebootTime = 5 }, manifestSettings));
 
             ExecutionInfo[] queue = StoredQueue().ToArray();
-            Assert.Equal(new object[] { 0, 0, 120, false }, new object[] { queue[0].SnoozeNagFrequency, queue[0].MaxSnoozes, queue[0].ForceRebootTime, queue[0].RebootEnabled });
+            Assert.Equal(new object[] { 300, 2, 60, true }, new object[] { queue[0].SnoozeNagFrequency, queue[0].MaxSnoozes, queue[0].ForceRebootTime, queue[0].RebootEnabled });
             Assert.Equal(new object[] { 600, 3, 300, false }, new object[] { queue[1].SnoozeNagFrequency, queue[1].MaxSnoozes, queue[1].ForceRebootTime, queue[1].RebootEnabled });
         }
 
