@@ -418,7 +418,9 @@ namespace Torritix.Client.Framework.AutoUpdate
                 // file was corrupt. Signal the Auto Updater of failure. The failure must lead to a wait for next polling
                 // cycle
                 .Permit(StateMachineDefinitions.Triggers.DownloadError, StateMachineDefinitions.AutoUpdateState.DownloadFailed)
-                .Permit(StateMachineDefinitions.Triggers.DownloadComplete, StateMachineDefinitions.AutoUpdateState.ValidateDownload);
+                .Permit(StateMachineDefinitions.Triggers.DownloadComplete, StateMachineDefinitions.AutoUpdateState.ValidateDownload)
+                // Cannot reach the CDN
+                .Permit(StateMachineDefinitions.Triggers.CommError, StateMachineDefinitions.AutoUpdateState.CommFailure);
 
             // STATE: DownloadFailed
             _StateMachine.Configure(StateMachineDefinitions.AutoUpdateState.DownloadFailed)
@@ -717,6 +719,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     // This blocks the state machine thread for up to 60 seconds, so no other
                     // trigger is handled during the wait.
                     sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 60));
+                    QueueTrigger(StateMachineDefinitions.Triggers.CheckPreviousJob);
                 }
                 catch (System.ServiceProcess.TimeoutException)
                 {
@@ -734,6 +737,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 Log.Trace($"CheckForExistingQEntry - {serviceName} is running.");
                 QueueTrigger(StateMachineDefinitions.Triggers.CheckPreviousJob);
             }
+            sc.Dispose();
         }
 
         /// <summary>
@@ -901,7 +905,8 @@ namespace Torritix.Client.Framework.AutoUpdate
 
         private void AnalyzeManifestsEntry()
         {
-            _registrationExecutionStatus.Values.ToList().ForEach(status => ProcessManifest(status));
+            // A registration whose manifest download failed has no manifest to analyse.
+            _registrationExecutionStatus.Values.Where(status => status.Manifest != null).ToList().ForEach(status => ProcessManifest(status));
 
             if (ShouldDownload())
             {
@@ -951,9 +956,12 @@ namespace Torritix.Client.Framework.AutoUpdate
                     if (_registrationExecutionStatus.Values.Any())
                     {
                         NotifyPluginOfStatus(Interfaces.AutoUpdateStatus.Downloading);
+                        // A registration with nothing to install, such as one whose manifest
+                        // failed, is marked failed up front and not downloaded.
                         _registrationExecutionStatus.Values.ToList().ForEach(status =>
+                            status.FileDownloadStatus = AnyInstallables(status) ? FileDownloadStatus.Waiting : FileDownloadStatus.Failure);
+                        _registrationExecutionStatus.Values.Where(status => status.FileDownloadStatus == FileDownloadStatus.Waiting).ToList().ForEach(status =>
                         {
-                            status.FileDownloadStatus = FileDownloadStatus.Waiting;
                             DownloadManager.Download(status.RegistrationConfig, status.Manifest, DefaultAppSettingsHelper.Settings);
                         });
                      }
@@ -1036,10 +1044,11 @@ namespace Torritix.Client.Framework.AutoUpdate
 
             _registrationExecutionStatus.Values.ToList().ForEach(status => ValidateDownloads(status));
 
-            // This is evaluated after the invalid installers have been removed from the manifests,
-            // so it reflects only installers that passed verification.
+            // This is evaluated after the invalid installers have been removed from the manifests
+            // of the downloaded registrations, so it reflects only installers that passed
+            // verification.
             bool anyValidInstallables = _registrationExecutionStatus.Values.ToList().Exists(status =>
-                    status.Manifest != null && status.Manifest.HasAnyInstallables());
+                    status.FileDownloadStatus == FileDownloadStatus.Success && AnyInstallables(status));
 
             if (!anyValidInstallables)
             {
@@ -1102,7 +1111,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
         /// <summary>
         /// Every file in the downloads directory that does not match a remaining installable of
-        /// this registration, by name and hash, is deleted.
+        /// a downloaded registration, by name and hash, is deleted.
         /// </summary>
         private void CleanDownloadDirectory(IRegistrationStatus status)
         {
@@ -1116,7 +1125,9 @@ namespace Torritix.Client.Framework.AutoUpdate
                     bool found = false;
                     string fileName = Path.GetFileName(file) ?? throw new ArgumentException();
 
-                    foreach (var product in status.Manifest.Products)
+                    // Downloads of every registration share this folder, so the installables of
+                    // each downloaded registration are kept.
+                    foreach (var product in _registrationExecutionStatus.Values.Where(other => other.FileDownloadStatus == FileDownloadStatus.Success).SelectMany(other => other.Manifest.Products))
                     {
                         if (product.Releases[0].Installables.Any(installable => IsValidInstaller(installable, Path.Combine(downloadsDir, fileName))))
                         {
@@ -1206,7 +1217,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     {
                         // The outcome arrives through KickoffBootstrapperResultEvent, handled in
                         // OnBootstrapperSetupComplete, and not from this call.
-                        _registrationExecutionStatus.Values.ToList().ForEach(status =>
+                        _registrationExecutionStatus.Values.Where(status => status.FileDownloadStatus == FileDownloadStatus.Success && AnyInstallables(status)).ToList().ForEach(status =>
                         {
                             UpdateManager.InstallItems(status, false);
                         });
@@ -1216,6 +1227,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 {
                     Log.Error("An error occurred attempting to set up the bootstrapper");
                     Log.Info(e.ToString());
+                    OnBootstrapperSetupComplete(this, false);
                 }
             }
             else
@@ -1312,7 +1324,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
         private bool AnyInstallables(IRegistrationStatus regStatus)
         {
-            return regStatus.Manifest.HasAnyInstallables();
+            return regStatus.Manifest != null && regStatus.Manifest.HasAnyInstallables();
         }
 
         #endregion State Machine Methods

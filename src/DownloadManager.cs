@@ -123,9 +123,9 @@ namespace Torritix.Client.Framework.AutoUpdate
                 }
                 else
                 {
-                    // With no candidates, no event is raised on this path, despite the class
-                    // summary.
+                    // With no candidates the result is raised at once, with its default outcome.
                     Log.Info("Manifest did not contain any installable items.");
+                    this.DownloadResultEvent?.Invoke(this, downloadResult);
                 }
             }
             catch (Exception ex)
@@ -217,18 +217,22 @@ namespace Torritix.Client.Framework.AutoUpdate
         {
             // The job name uses the short time, so it is only minute-resolution and not unique.
             // Jobs are told apart by JobId instead. Empty network credentials are supplied.
-            JobContext jc = _Downloader.Download("job@" + DateTime.Now.ToShortTimeString(), files, new NetworkCredential());
+            // The lock is held from the start of the job until its id is stored, so a completion
+            // arriving on a downloader thread waits for its entry.
+            JobContext jc;
+            lock (_Lock)
+            {
+                jc = _Downloader.Download("job@" + DateTime.Now.ToShortTimeString(), files, new NetworkCredential());
+
+                if (jc != null)
+                {
+                    // Tag the registration config and the Job ID so that we can send it back to the client asynchronously
+                    _JobData.Add(jc.JobId, downloadResult);
+                }
+            }
 
             if (jc != null)
             {
-                // Tag the registration config and the Job ID so that we can send it back to the client asynchronously
-                lock (_Lock)
-                {
-                    // Registered only after the job has started. A completion arriving before this
-                    // Add finds no entry and is ignored as foreign.
-                    _JobData.Add(jc.JobId, downloadResult);
-                }
-
                 Log.Trace($"Job with id: {jc.JobId} was initiated successfully");
             }
             else

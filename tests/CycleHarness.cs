@@ -49,14 +49,15 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
         public string DownloadsFolder => Settings.Settings.InstallerDownloadsDirectory;
 
         /// <summary>
-        /// Starts the updater and registers a channel on the test server whose upgrade check
-        /// offers the first release available.
+        /// Registers the channels (one by default) on the test server, each with an upgrade check
+        /// that offers the first release available, and starts the updater.
         /// </summary>
-        public void Start()
+        public void Start(params string[] channels)
         {
+            foreach (string channel in channels.DefaultIfEmpty("channel"))
+                Updater.AddRegistrationConfig(new RegistrationConfig(channel, Server.Address, "manifest.dll", null, null, new InstallerVerifier(this), null,
+                    info => info.ReleasesAvailable.FirstOrDefault()));
             Updater.StartAutoUpdater();
-            Updater.AddRegistrationConfig(new RegistrationConfig("channel", Server.Address, "manifest.dll", null, null, new InstallerVerifier(this), null,
-                info => info.ReleasesAvailable.FirstOrDefault()));
         }
 
         public void WaitUntil(Func<bool> condition, string what)

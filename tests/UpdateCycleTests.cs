@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading;
 using Torritix.Client.Framework.AutoUpdate.Interfaces;
+using Torritix.Client.Framework.Downloader.Interfaces;
 using Torritix.Client.Framework.Security;
 using Xunit;
 using static Torritix.Client.Framework.AutoUpdate.StateMachineDefinitions.AutoUpdateState;
@@ -21,9 +26,9 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
             _Harness.Dispose();
         }
 
-        private void ReportManifest(string hash, int architecture = -1)
+        private void ReportManifest(string hash, int architecture = -1, string file = "x64/setup.exe")
         {
-            string json = Json(Release("2.0.0.0", "1.0.0.0", Installable("x64/setup.exe", architecture < 0 ? ThisArchitecture : architecture, hash)));
+            string json = Json(Release("2.0.0.0", "1.0.0.0", Installable(file, architecture < 0 ? ThisArchitecture : architecture, hash)));
             _Harness.ManifestDownload.Results.Enqueue(Tuple.Create(ManifestResult.Success, json));
         }
 
@@ -118,6 +123,71 @@ namespace Torritix.Client.Framework.AutoUpdate.Tests
             Assert.Equal(string.Join(", ", new[] { Downloading, ValidateDownload, WaitForPoll }), string.Join(", ", _Harness.States.Skip(6).Take(3)));
             Assert.False(File.Exists(foreign));
             Assert.False(File.Exists(DownloadedInstaller));
+        }
+
+        [Fact]
+        public void TwoRegistrations_KeepEachOthersDownloads()
+        {
+            _Harness.Server.Files["x64/setup.exe"] = Installer;
+            _Harness.Server.Files["x64/second.exe"] = Installer;
+            ReportManifest(CycleHarness.Sha256(Installer));
+            ReportManifest(CycleHarness.Sha256(Installer), file: "x64/second.exe");
+
+            _Harness.Start("channel", "second");
+            _Harness.WaitForState(SetUpBootstrapper);
+
+            Assert.True(File.Exists(DownloadedInstaller));
+            Assert.True(File.Exists(Path.Combine(_Harness.DownloadsFolder, "second.exe")));
+        }
+
+        [Fact]
+        public void OneRegistrationsManifestFailing_DoesNotStopTheOther()
+        {
+            _Harness.ManifestDownload.Results.Enqueue(Tuple.Create(ManifestResult.DownloadFailed, (string)null));
+            _Harness.Server.Files["x64/setup.exe"] = Installer;
+            ReportManifest(CycleHarness.Sha256(Installer));
+
+            _Harness.Start("channel", "second");
+            _Harness.WaitForState(SetUpBootstrapper);
+
+            Assert.Equal(Installer, File.ReadAllBytes(DownloadedInstaller));
+            _Harness.WaitUntil(() => _Harness.Errors.Contains(AutoUpdateError.GetManifestError), "GetManifestError");
+        }
+
+        /// <summary>
+        /// A downloader whose job finishes on its own thread before Download returns.
+        /// </summary>
+        private sealed class EarlyFinishingDownloader : IDownloader
+        {
+            public event EventHandler<DownloadEventArgs> DownloadComplete;
+            public event EventHandler<DownloadEventArgs> DownloadError { add { } remove { } }
+            public event EventHandler<LogRequestArgs> LogEntryRequest { add { } remove { } }
+
+            public JobContext Download(string jobName, List<FileDownload> files, NetworkCredential credential)
+            {
+                var job = new JobContext { JobId = "early", JobName = jobName };
+                var finish = new Thread(() => DownloadComplete?.Invoke(this, new DownloadEventArgs { JobId = job.JobId, IsChecksumValidationSuccessful = true }));
+                finish.Start();
+                finish.Join(500);
+                return job;
+            }
+        }
+
+        [Fact]
+        public void DownloadManager_ReportsEveryRegistration_WithoutInstallablesOrFinishedEarly()
+        {
+            var results = new ConcurrentQueue<IDownloadResult>();
+            var manager = new DownloadManager(new EarlyFinishingDownloader());
+            manager.DownloadResultEvent += (sender, result) => results.Enqueue(result);
+
+            manager.Download(new RegistrationConfig("empty", _Harness.Server.Address, "manifest.dll", null, null, null, null, null),
+                Parse(Json(Release("2.0.0.0", "1.0.0.0"))), _Harness.Settings.Settings);
+            manager.Download(new RegistrationConfig("early", _Harness.Server.Address, "manifest.dll", null, null, null, null, null),
+                Parse(Json(Release("2.0.0.0", "1.0.0.0", Installable("x64/setup.exe", ThisArchitecture)))), _Harness.Settings.Settings);
+
+            _Harness.WaitUntil(() => results.Count == 2, "two results");
+            Assert.Equal(new[] { "empty", "early" }, results.Select(result => result.RegistrationConfig.RegistrationName));
+            Assert.Equal(DownloadResultEnum.Success, results.Last().InstallableItemDownloadResult);
         }
     }
 }
