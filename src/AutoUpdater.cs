@@ -569,7 +569,7 @@ namespace Torritix.Client.Framework.AutoUpdate
               });
         }
 
-        private void WaitForRegistration(CancellationToken waitForRegistrationCancellationTokenSource)
+        private void WaitForRegistration(CancellationToken cancellationToken)
         {
             // Hang and wait for a registration to be completed
             {
@@ -583,7 +583,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                         // Wait for registration from Auto update plugin
                         // If this unblocks with error, _RegisteredPlugins will be empty and then
                         // we will go back to WaitForRegistration state
-                        _FsmRegisterForUpdateMRES.Wait(waitForRegistrationCancellationTokenSource);
+                        _FsmRegisterForUpdateMRES.Wait(cancellationToken);
                     }
                     Log.Info($"Plugin registered for update.");
 
@@ -726,9 +726,9 @@ namespace Torritix.Client.Framework.AutoUpdate
                     Log.Trace($"{serviceName} did not start in 1 min timeout!");
                     QueueTrigger(StateMachineDefinitions.Triggers.ExistingQ);
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Log.Trace(ex1.ToString());
+                    Log.Trace(ex.ToString());
                     QueueTrigger(StateMachineDefinitions.Triggers.ExistingQ);
                 }
             }

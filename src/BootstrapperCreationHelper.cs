@@ -134,10 +134,10 @@ namespace Torritix.Client.Framework.AutoUpdate
             searchPattern = searchPattern ?? throw new ArgumentNullException(nameof(searchPattern));
             // The leaf certificate's public key hash must match one of these SHA-256
             // SubjectPublicKeyInfo hashes for a file to count as Valid.
-            IIdentities thumbprints = new SubjectPublicKeyInfoHashes();
-            thumbprints.Add("7A33DAC2903264ABE7976BFC15A8B7240DBC9858D3A08B7FE3AEEC2FC4081BC7"); //Floating SHA-256 Hash
-            thumbprints.Add("301feb2979c8cb75d7474549d06eb3b6f7648eb434d448ab74d53fe6682324cf"); //Torritix Client Applications Hash
-            var peAuthenticodeVerifier = new PeAuthenticodeVerifier { Constraints = new LeafCertConstraints(thumbprints) };
+            IIdentities publicKeyHashes = new SubjectPublicKeyInfoHashes();
+            publicKeyHashes.Add("7A33DAC2903264ABE7976BFC15A8B7240DBC9858D3A08B7FE3AEEC2FC4081BC7"); //Floating SHA-256 Hash
+            publicKeyHashes.Add("301feb2979c8cb75d7474549d06eb3b6f7648eb434d448ab74d53fe6682324cf"); //Torritix Client Applications Hash
+            var peAuthenticodeVerifier = new PeAuthenticodeVerifier { Constraints = new LeafCertConstraints(publicKeyHashes) };
 
             Log.Trace("Using search pattern: " + searchPattern);
             var filesToCheck = Directory.GetFiles(_ProductExperienceSettings.DependencyExtractionDirectory, searchPattern);

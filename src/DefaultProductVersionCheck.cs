@@ -43,10 +43,10 @@ namespace Torritix.Client.Framework.AutoUpdate
         public Func<IProductUpgradeCheckInfo, IReleaseInfo> DefaultProductVersionCheckCallback => GetProductInfo;
         
         [ExcludeFromCodeCoverage]
-        private IReleaseInfo GetProductInfo(IProductUpgradeCheckInfo arg) {
+        private IReleaseInfo GetProductInfo(IProductUpgradeCheckInfo productUpgradeCheckInfo) {
             IReleaseInfo selectedRelease = null;
-            if (arg.ReleasesAvailable.Any()) {
-                var productInfo = GetProductInfoFromUpgradeCode(arg.UpgradeCode);
+            if (productUpgradeCheckInfo.ReleasesAvailable.Any()) {
+                var productInfo = GetProductInfoFromUpgradeCode(productUpgradeCheckInfo.UpgradeCode);
                 if (!Version.TryParse(productInfo.ProductVersion, out Version installedProductVersion)
                     || installedProductVersion.CompareTo(new Version(0, 0, 0, 0)) <= 0) {
                     return null;
@@ -54,12 +54,12 @@ namespace Torritix.Client.Framework.AutoUpdate
                 installedProductVersion = Version.Parse(productInfo.ProductVersion);
 
                 // Sort ascending by release version
-                arg.ReleasesAvailable.Sort((a, b) => Version.Parse(a.Version).CompareTo(Version.Parse(b.Version)));
+                productUpgradeCheckInfo.ReleasesAvailable.Sort((a, b) => Version.Parse(a.Version).CompareTo(Version.Parse(b.Version)));
 
                 // Picks the lowest release newer than the installed version whose minimum
                 // dependency is met. For example, with 1.2 installed and releases 1.3 (min 1.0)
                 // and 2.0 (min 1.3), 1.3 is chosen.
-                selectedRelease = arg.ReleasesAvailable.FirstOrDefault(release =>
+                selectedRelease = productUpgradeCheckInfo.ReleasesAvailable.FirstOrDefault(release =>
                     installedProductVersion < Version.Parse(release.Version) &&
                     installedProductVersion >= Version.Parse(release.MinimumVersionDependency));
             }

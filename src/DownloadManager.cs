@@ -12,7 +12,7 @@ namespace Torritix.Client.Framework.AutoUpdate
     /// <summary>
     /// Download Manager implementation. Use Download to initiate asynchronous operation.
     /// If <see cref="DuplicateRegistrationException"/> is thrown, the caller is responsible for either catching
-    /// the exception or changing download settings that use the same registration for another IXxds.
+    /// the exception or changing download settings that use the same registration for another IDownloadManager.
     /// If the manifest did not contain any installable items no file downloads are initiated and event DownloadResultEvent is fired
     /// IMPORTANT NOTE ABOUT MULTIPLE INSTANCES:
     /// IDownloadManager supports multiple instances if each instance has a unique Download() call. However, only one

@@ -3,7 +3,7 @@ using System;
 namespace Torritix.Client.Framework.AutoUpdate
 {
     /// <summary>
-    /// Implementation of IDownloadResults. This class encapsulates the processed manifest and registration configuration.
+    /// Implementation of IDownloadResult. This class encapsulates the processed manifest and registration configuration.
     /// </summary>
     internal class DownloadResult : IDownloadResult
     {

@@ -36,7 +36,7 @@ namespace Torritix.Client.Framework.AutoUpdate
     }
 
     /// <summary>
-    /// Support code wrapper for PreviewDataOut's manifest content download code 
+    /// Support code wrapper for AutoUpdater's manifest content download code 
     /// </summary>
     internal interface IManifestDownload
     {

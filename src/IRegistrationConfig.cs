@@ -5,7 +5,7 @@ using System;
 namespace Torritix.Client.Framework.AutoUpdate
 {
     /// <summary>
-    /// Supporting code for registrations that the PreviewDataOut class can consume
+    /// Supporting code for registrations that the AutoUpdater class can consume
     /// </summary>
     internal interface IRegistrationConfig
     {

@@ -84,7 +84,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             _Architecture = architecture;
         }
 
-        #region IAppInstallStatus
+        #region IInstallStatusHelper
 
         /// <inheritdoc />
         public InstallStatus GetInstallStatusRegKey()
@@ -214,7 +214,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 Log.Info("Started monitoring for " + _RegistryPath + " registry changes!");
                 // The recheck after two seconds catches a write made between the first read and
                 // the monitor starting; a fault in it is never observed.
-                Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith((execute) =>
+                Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith(task =>
                 {
                     Log.Trace(string.Format("Checking the Install Status again after {0} seconds.", 2));
                     NotifyCurrentInstallStatus();

@@ -188,21 +188,21 @@ namespace Torritix.Client.Framework.AutoUpdate
 
                 // The resource is read in a separate AppDomain so that the checked dll is never
                 // loaded into this one and can be unloaded afterwards.
-                var domaininfo = new AppDomainSetup()
+                var domainSetup = new AppDomainSetup()
                 {
                     ApplicationBase = directoryName
                 };
                 // The domain is always unloaded in the finally below, including after an
                 // exception.
-                var domain = AppDomain.CreateDomain("EmbeddedResourceAppDomain", null, domaininfo);
+                var domain = AppDomain.CreateDomain("EmbeddedResourceAppDomain", null, domainSetup);
                 try
                 {
                     var type = typeof(EmbeddedStringResourceProxy);
-                    var pathtoAssem = Path.Combine(entryDirectoryPath, _AssemblyContainingProxy);
+                    var proxyAssemblyPath = Path.Combine(entryDirectoryPath, _AssemblyContainingProxy);
 
                     //Returns <Status, Value>
                     var readResponse = ((EmbeddedStringResourceProxy)domain.CreateInstanceFromAndUnwrap
-                    (pathtoAssem, type.FullName)).GetEmbeddedStringResourceFromAssembly(fullPathOfCurrentDll, _EmbeddedManifestResourceFullName);
+                    (proxyAssemblyPath, type.FullName)).GetEmbeddedStringResourceFromAssembly(fullPathOfCurrentDll, _EmbeddedManifestResourceFullName);
                     
                     // A null reply from the proxy is treated as failure rather than as an empty
                     // manifest.
@@ -231,14 +231,14 @@ namespace Torritix.Client.Framework.AutoUpdate
                     }
                     Log.Trace("Loaded assembly does not contain text.");
                 }
-                catch (InvalidCastException mre)
+                catch (InvalidCastException ex)
                 {
                     // An InvalidCastException is swallowed when throwExceptions is false and the
                     // method ends with E_FAIL.
                     if (throwExceptions)
                     {
-                        Log.Error(string.Format(CultureInfo.InvariantCulture, "Failed to load the current assembly, most likely because the current assembly does not exist in the same directory as the executing application, {0}.", mre));
-                        throw new Exception("Failed to load the current assembly, most likely because the current assembly does not exist in the same directory as the executing application", mre);
+                        Log.Error(string.Format(CultureInfo.InvariantCulture, "Failed to load the current assembly, most likely because the current assembly does not exist in the same directory as the executing application, {0}.", ex));
+                        throw new Exception("Failed to load the current assembly, most likely because the current assembly does not exist in the same directory as the executing application", ex);
                     }
                 }
                 catch (Exception ex) when (!throwExceptions)

@@ -49,10 +49,10 @@ namespace Torritix.Client.Framework.AutoUpdate
             try
             {
                 HttpMessageHandler messageHandler = InitializeHandlerForWebRequest(registrationConfig);
-                byte[] manifestStream = await _ManifestDownloadClientWrapper.GetBytesAsync(manifestUri, messageHandler);
+                byte[] manifestBytes = await _ManifestDownloadClientWrapper.GetBytesAsync(manifestUri, messageHandler);
                 // The signature verifier works on a locked file, so the bytes are written to disk
                 // before verification.
-                manifestPath = WriteManifestContentToFile(manifestStream, registrationConfig);
+                manifestPath = WriteManifestContentToFile(manifestBytes, registrationConfig);
                 string manifestJson;
                 using (FileLock fileLock = new FileLock(manifestPath, false))
                 {
@@ -89,13 +89,13 @@ namespace Torritix.Client.Framework.AutoUpdate
             }
         }
 
-        private string WriteManifestContentToFile(byte[] stream, IRegistrationConfig registrationConfig)
+        private string WriteManifestContentToFile(byte[] manifestBytes, IRegistrationConfig registrationConfig)
         {
             // The directory ACLs are set before the file is written, and the file gets its own
             // restricted ACL right after writing.
             HelperMethods.SetAclsForDirectoryAfterCreation(_ProductExperienceSettings.ManifestDownloadsDirectory);
             string manifestFilePath = Path.Combine(_ProductExperienceSettings.ManifestDownloadsDirectory, registrationConfig.ManifestFilename);
-            File.WriteAllBytes(manifestFilePath, stream);
+            File.WriteAllBytes(manifestFilePath, manifestBytes);
             File.SetAccessControl(manifestFilePath, FileSystemAcls.GetDefaultRestrictedAclsForFiles());
             return manifestFilePath;
         }

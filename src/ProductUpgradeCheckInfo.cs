@@ -72,7 +72,7 @@ namespace Torritix.Client.Framework.AutoUpdate
 
         #endregion Private Methods
 
-        #region IEquatable<CurrentProductInfo> implementation
+        #region IEquatable<IProductUpgradeCheckInfo> implementation
 
         /// <inheritdoc />
         public bool Equals(IProductUpgradeCheckInfo that)
@@ -92,7 +92,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             return string.Equals(ProductName, that.ProductName, StringComparison.OrdinalIgnoreCase) && string.Equals(UpgradeCode, that.UpgradeCode, StringComparison.OrdinalIgnoreCase);
         }
 
-        #endregion IEquatable<CurrentProductInfo> implementation
+        #endregion IEquatable<IProductUpgradeCheckInfo> implementation
 
         #region Object overrides
 
