@@ -1101,7 +1101,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     // The file is looked up by its file name inside the downloads directory, not
                     // at the path in the manifest. Any verifier result other than Success removes
                     // the installable.
-                    if (!(status.RegistrationConfig.InstallableItemVerifier.Verify(dlFileLock, false) == DialogCertVerifierResult.Success))
+                    if (status.RegistrationConfig.InstallableItemVerifier.Verify(dlFileLock, false) != DialogCertVerifierResult.Success)
                     {
                         product.Releases[0].Installables.RemoveAt(0);
                     }

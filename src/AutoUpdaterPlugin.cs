@@ -183,7 +183,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             _AutoUpdater = new AutoUpdater(new DownloadManager(Downloader.BITSDownloader.FileDownloader.Instance),
                                             new ManifestDownload(new ManifestDownloadClientWrapper(), helper.Settings),
                                             new ManifestProcessor(new DefaultProductVersionCheck(new NativeMethods()).DefaultProductVersionCheckCallback),
-                                            new UpdateManager(agent.ProductName.RemoveWhiteSpace(), (IProductExperienceSettings)helper.Settings),
+                                            new UpdateManager(agent.ProductName.RemoveWhiteSpace(), helper.Settings),
                                             helper);
 
             // Both subscriptions are removed again in Dispose. Any new subscription added here

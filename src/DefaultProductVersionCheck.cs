@@ -51,7 +51,6 @@ namespace Torritix.Client.Framework.AutoUpdate
                     || installedProductVersion.CompareTo(new Version(0, 0, 0, 0)) <= 0) {
                     return null;
                 }
-                installedProductVersion = Version.Parse(productInfo.ProductVersion);
 
                 // Sort ascending by release version
                 productUpgradeCheckInfo.ReleasesAvailable.Sort((a, b) => Version.Parse(a.Version).CompareTo(Version.Parse(b.Version)));

@@ -433,7 +433,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     Log.Trace($"Found new version {release.Version}, upgrade from minimum version {release.MinimumUpgradableVersion}");
                     release.Installables?.ForEach(installable =>
                     {
-                        Log.Trace($"Found installable for {installable.Architecture.ToString()}: {installable.FilePath}");
+                        Log.Trace($"Found installable for {installable.Architecture}: {installable.FilePath}");
                     });
                 });
             });

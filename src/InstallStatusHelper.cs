@@ -216,7 +216,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 // the monitor starting; a fault in it is never observed.
                 Task.Delay(TimeSpan.FromSeconds(2)).ContinueWith(task =>
                 {
-                    Log.Trace(string.Format("Checking the Install Status again after {0} seconds.", 2));
+                    Log.Trace("Checking the Install Status again after 2 seconds.");
                     NotifyCurrentInstallStatus();
                 });
             }

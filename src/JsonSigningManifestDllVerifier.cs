@@ -25,7 +25,7 @@ namespace Torritix.Client.Framework.AutoUpdate
         /// <summary>
         ///     Options added to the given options unless the defaults are omitted.
         /// </summary>
-        private const VerifierOption _DefaultVerifierOptions = (VerifierOption) 1112;
+        private const VerifierOption _DefaultVerifierOptions = VerifierOption.IgnoreRevocationStatusUnknown | VerifierOption.IgnoreOfflineRevocation | VerifierOption.IgnoreExpiredCerts | VerifierOption.IgnorePartialChainError;
 
         #endregion Private fields
 
@@ -179,7 +179,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 string directoryName = Path.GetDirectoryName(assemblyLocation);
                 // GetEntryAssembly is null when run from unmanaged hosts, so the executing
                 // assembly's path is used instead.
-                var entryAssemblyPath = Assembly.GetEntryAssembly() != null ? Assembly.GetEntryAssembly().Location : null;
+                var entryAssemblyPath = Assembly.GetEntryAssembly()?.Location;
                 if (string.IsNullOrEmpty(entryAssemblyPath))
                 {
                     entryAssemblyPath = assemblyLocation;
@@ -197,12 +197,11 @@ namespace Torritix.Client.Framework.AutoUpdate
                 var domain = AppDomain.CreateDomain("EmbeddedResourceAppDomain", null, domainSetup);
                 try
                 {
-                    var type = typeof(EmbeddedStringResourceProxy);
                     var proxyAssemblyPath = Path.Combine(entryDirectoryPath, _AssemblyContainingProxy);
 
                     //Returns <Status, Value>
                     var readResponse = ((EmbeddedStringResourceProxy)domain.CreateInstanceFromAndUnwrap
-                    (proxyAssemblyPath, type.FullName)).GetEmbeddedStringResourceFromAssembly(fullPathOfCurrentDll, _EmbeddedManifestResourceFullName);
+                    (proxyAssemblyPath, typeof(EmbeddedStringResourceProxy).FullName)).GetEmbeddedStringResourceFromAssembly(fullPathOfCurrentDll, _EmbeddedManifestResourceFullName);
                     
                     // A null reply from the proxy is treated as failure rather than as an empty
                     // manifest.

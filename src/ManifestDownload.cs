@@ -1,4 +1,3 @@
-using Torritix.Client.Framework.AutoUpdate;
 using Torritix.Client.Framework.AutoUpdate.Common;
 using Torritix.Client.Framework.AutoUpdate.Interfaces;
 using Torritix.Client.Framework.Security;

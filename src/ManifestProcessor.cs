@@ -55,7 +55,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 return true;
 
             // absolute uris are treated as invalid
-            if (Uri.TryCreate(installable.FilePath, UriKind.Absolute, out Uri candidate))
+            if (Uri.TryCreate(installable.FilePath, UriKind.Absolute, out _))
                 return true;
 
             // The shared result list makes this method unsafe to call from concurrent threads.

@@ -67,9 +67,9 @@ namespace Torritix.Client.Framework.AutoUpdate
                 return true;
             }
 
-            // The exact runtime type must match. The double cast picks the protected IReleaseInfo
-            // overload rather than recursing into this method.
-            return obj.GetType() == GetType() && Equals((IReleaseInfo)(ReleaseInfo)obj);
+            // The exact runtime type must match. The cast picks the protected IReleaseInfo overload
+            // rather than recursing into this method.
+            return obj.GetType() == GetType() && Equals((IReleaseInfo)obj);
         }
 
         /// <summary>

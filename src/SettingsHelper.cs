@@ -182,7 +182,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             // The new path is taken as relative to the agent data directory. With "C:\Data" and
             // "Downloads", a current path of "C:\Data\Downloads" is kept and any other path is
             // deleted. If the new path is rooted, Path.Combine returns it unchanged.
-            return (!settingDirectory.IsEqualTo(Path.Combine(_AgentDataDirectory, newSettingDirectory)));
+            return !settingDirectory.IsEqualTo(Path.Combine(_AgentDataDirectory, newSettingDirectory));
         }
 
         /// <summary>

@@ -127,8 +127,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                         Log.Trace("Execution queue not found in registry.");
                         return;
                     }
-                    var registryValues=rk.GetValueNames();
-                    foreach (var registryValue in registryValues)
+                    foreach (var registryValue in rk.GetValueNames())
                     {
                         if (!string.IsNullOrEmpty(registryValue) && registryValue.Contains(productName))
                         {
@@ -174,10 +173,10 @@ namespace Torritix.Client.Framework.AutoUpdate
             foreach (var installableItem in installables)
             {
                 // Print Dump Informations for debugging
-                Log.Debug((installableItem.Hash ?? "item hash is null"));
-                Log.Debug((installableItem.Arguments ?? "item args are null"));
-                Log.Debug((installableItem.LogArguments ?? "item log args are null"));
-                Log.Debug((installableItem.ReturnCodes == null ? "item return codes is null" : "return codes not null"));
+                Log.Debug(installableItem.Hash ?? "item hash is null");
+                Log.Debug(installableItem.Arguments ?? "item args are null");
+                Log.Debug(installableItem.LogArguments ?? "item log args are null");
+                Log.Debug(installableItem.ReturnCodes == null ? "item return codes is null" : "return codes not null");
 
                 var executionItem = new ExecutionInfo
                 {
@@ -282,11 +281,10 @@ namespace Torritix.Client.Framework.AutoUpdate
         private Queue<ExecutionInfo> AppendDownloadsToExistingQueue(RegistryKey rk, IEnumerable<ExecutionInfo> installCandidates)
         {
             var installCandidateList = installCandidates.ToList();
-            Log.Trace(string.Format("Adding {0} downloads to existing queue", installCandidateList.Count()));
+            Log.Trace(string.Format("Adding {0} downloads to existing queue", installCandidateList.Count));
             try
             {
-                var existingQueueJson = GetExistingExecutionQueue(rk, ProductName);
-                var existingQueue = existingQueueJson ?? new Queue<ExecutionInfo>();
+                var existingQueue = GetExistingExecutionQueue(rk, ProductName) ?? new Queue<ExecutionInfo>();
                 existingQueue.AddRange(installCandidateList);
                 return existingQueue;
             }
@@ -436,7 +434,7 @@ namespace Torritix.Client.Framework.AutoUpdate
             {
                 if (serviceController.Status == ServiceControllerStatus.Running)
                 {
-                    Log.Info("" + serviceName + " is running.");
+                    Log.Info(serviceName + " is running.");
                     try
                     {
                         Log.Info($@"Attempting to stop the service - {serviceName}.");
@@ -450,9 +448,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     {
                         // ignore and proceed with uninstall after timeout, this is because if the service is in a status for a long time,
                         // we do not want the KickoffBootstrapper thread to be in a blocked mode.
-#pragma warning disable CA1416 // This call site is reachable on all platforms. 'LogMsgType' is unsupported on: 'ios', 'maccatalyst', 'tvos', 'android', 'browser'
-                        Log.Error($@"Could not stop the service - {serviceName} after {30} seconds timeout.");
-#pragma warning restore CA1416 // This call site is reachable on all platforms. 'LogMsgType' is unsupported on: 'ios', 'maccatalyst', 'tvos', 'android', 'browser'
+                        Log.Error($@"Could not stop the service - {serviceName} after 30 seconds timeout.");
                     }
                     catch (Exception ex)
                     {
@@ -468,8 +464,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                 {
                     // An empty InstallContext with no log file or command line is enough for
                     // ServiceInstaller to remove the service by name.
-                    var context = new InstallContext(string.Empty, null);
-                    servInst.Context = context;
+                    servInst.Context = new InstallContext(string.Empty, null);
                     servInst.ServiceName = serviceName;
                     servInst.Uninstall(null);
                     Log.Info($@"UpdateManager uninstalled the service - {serviceName}.");
