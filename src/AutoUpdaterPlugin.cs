@@ -62,10 +62,8 @@ namespace Torritix.Client.Framework.AutoUpdate
         {
             get
             {
-                // The getter divides by 1000 while the setter passes the value through unchanged,
-                // so a value written here is not read back as written unless the updater converts
-                // it. For example, setting 86400 reads back as 86 if the updater stores it as
-                // given.
+                // The updater takes seconds and keeps milliseconds, so dividing by 1000 reads the
+                // value back in seconds, as it was written.
                 return _AutoUpdater.PollingInterval / 1000;
             }
 

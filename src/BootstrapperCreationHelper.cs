@@ -75,7 +75,6 @@ namespace Torritix.Client.Framework.AutoUpdate
             DcfUxLibPath = Path.Combine(directoryPath, "DCF.UxLib.dll");
             DcfResourcesPath = Path.Combine(directoryPath, "DCF.Resources.dll");
             DcfInterfacesPath = Path.Combine(directoryPath, "DCF.Interfaces.dll");
-            BootstrapperExePath = Path.Combine(directoryPath, _ProductName + "-UpdateManagerService.exe");
             UpdateManagerPluginPath = Path.Combine(directoryPath, "Torritix.Client.Framework.UpdateManager.Plugin.dll");
             CommonLibDllPath = Path.Combine(directoryPath, "Torritix.Client.Framework.AutoUpdate.Common.dll");
             InterfacesDllPath = Path.Combine(directoryPath, "Torritix.Client.Framework.Plugin.AutoUpdate.Interfaces.dll");
@@ -111,7 +110,6 @@ namespace Torritix.Client.Framework.AutoUpdate
             ExtractAssemblyToFile(SystemNumericsVectorsPath, Resources.SystemNumericsVectors);
             ExtractAssemblyToFile(SystemResourcesExtensionsPath, Resources.SystemResourcesExtensions);
             ExtractAssemblyToFile(SystemRuntimeCompilerServicesUnsafePath, Resources.SystemRuntimeCompilerServicesUnsafe);
-            ExtractAssemblyToFile(SystemCollectionsImmutablePath, Resources.SystemCollectionsImmutable);
         }
 
         [ExcludeFromCodeCoverage]

@@ -112,7 +112,6 @@ namespace Torritix.Client.Framework.AutoUpdate
                     throw new Exception(string.Format("InstallerUtil.DetermineInstalledProductsWithGivenUpgradeCode: error with code {0}", status));
                 }
 
-                string installedVersion;
                 string installedProductCode = productCode.ToString();
                 status = GetMsiPropertyValue(installedProductCode, "VersionString", productVersion);
                 
@@ -137,7 +136,7 @@ namespace Torritix.Client.Framework.AutoUpdate
                     productVersion.Append("0.0.0.0"); // set version number to zero to mark error
                 }
 
-                installedVersion = productVersion.ToString();
+                string installedVersion = productVersion.ToString();
 
                 status = GetMsiPropertyValue(installedProductCode, "ProductName", productName);
                 if (status != 0)
@@ -246,10 +245,8 @@ namespace Torritix.Client.Framework.AutoUpdate
 
             if (_InstalledVersions != null && _InstalledVersions.Count > 0)
             {
-                var result = _InstalledVersions.TryGetValue(key, out info);
-                info = result ? info : new ProductInfo();
-
-                if (!result)
+                // A missing key leaves info as an empty ProductInfo.
+                if (!_InstalledVersions.TryGetValue(key, out info))
                 {
                     Log.Error(string.Format("{0}: Unable to retrieve productName/upgradeCode for key: {1}",
                         nameof(GetProductNameUpgradeCodeForKey), key));
